@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace TelmeVo.Tests
+{
+    public class LoginTests
+    {
+        private static void Login(LauncherForm form, string username, string password, bool remember)
+        {
+            Harness.Get<ComboBox>(form, "_username").Text = username;
+            Harness.Get<TextBox>(form, "_password").Text = password;
+            Harness.Get<CheckBox>(form, "_remember").Checked = remember;
+            Harness.Get<ModernButton>(form, "_loginButton").PerformClick();
+        }
+
+        [Fact]
+        public void NameUnderThreeCharactersIsRefused()
+        {
+            using (LauncherForm form = Harness.ShowLauncher())
+            {
+                Login(form, "ab", "secret", false);
+                Assert.Equal("Tài khoản và mật khẩu phải có ít nhất 3 ký tự.", Harness.Get<Label>(form, "_messageText").Text);
+                Assert.True(Harness.Get<ModernButton>(form, "_loginButton").Enabled);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordShowsTheServersReason()
+        {
+            string name = Harness.NewAccount("secret1");
+            using (LauncherForm form = Harness.ShowLauncher())
+            {
+                Label message = Harness.Get<Label>(form, "_messageText");
+                Login(form, name, "wrong", false);
+                Assert.True(Harness.Until(() => message.Text == "Sai mật khẩu."), message.Text);
+                Assert.Empty(Harness.Get<List<GameSession>>(form, "_sessions"));
+            }
+        }
+
+        [Fact]
+        public void LoginStartsAFlashSessionAndRemembersTheAccount()
+        {
+            string name = Harness.NewAccount("secret1");
+            List<GameSession> sessions = null;
+            try
+            {
+                using (LauncherForm form = Harness.ShowLauncher())
+                {
+                    sessions = Harness.Get<List<GameSession>>(form, "_sessions");
+                    ModernListBox list = Harness.Get<ModernListBox>(form, "_sessionList");
+                    Login(form, name, "secret1", true);
+                    Assert.True(Harness.Until(() => list.Items.Count == 1), Harness.Get<Label>(form, "_messageText").Text);
+                    Assert.StartsWith("●  " + name + "   (", list.Items[0].ToString());
+                    Assert.Equal("1 phiên online", Harness.Get<Label>(form, "_sessionSummary").Text);
+                    Assert.Equal("+  MỞ THÊM TÀI KHOẢN", Harness.Get<ModernButton>(form, "_loginButton").Text);
+                    Assert.Contains(AccountVault.Load(), a => a.Username == name && a.Password == "secret1");
+                }
+
+                using (LauncherForm form = Harness.ShowLauncher())
+                {
+                    // The saved account is chosen at start, which fills its password and ticks Remember.
+                    Assert.Equal(name, (Harness.Get<ComboBox>(form, "_username").SelectedItem as SavedAccount).Username);
+                    Assert.Equal("secret1", Harness.Get<TextBox>(form, "_password").Text);
+                    Assert.True(Harness.Get<CheckBox>(form, "_remember").Checked);
+
+                    // A second session beside the first; with Remember unticked the account is forgotten.
+                    List<GameSession> second = Harness.Get<List<GameSession>>(form, "_sessions");
+                    sessions.AddRange(second);
+                    Login(form, name, "secret1", false);
+                    Assert.True(Harness.Until(() => second.Count == 1));
+                    sessions.AddRange(second);
+                    Assert.DoesNotContain(AccountVault.Load(), a => a.Username == name);
+                }
+            }
+            finally
+            {
+                foreach (GameSession session in sessions ?? new List<GameSession>())
+                    try { session.Process.Kill(); } catch { }
+            }
+        }
+    }
+}
