@@ -1,5 +1,3 @@
-using System;
-
 namespace TelmeVo {
     internal sealed partial class LauncherForm {
         /// <summary>

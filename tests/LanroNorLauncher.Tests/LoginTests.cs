@@ -67,7 +67,6 @@ namespace TelmeVo.Tests
 
                     // A second session beside the first; with Remember unticked the account is forgotten.
                     List<GameSession> second = Harness.Get<List<GameSession>>(form, "_sessions");
-                    sessions.AddRange(second);
                     Login(form, name, "secret1", false);
                     Assert.True(Harness.Until(() => second.Count == 1));
                     sessions.AddRange(second);
