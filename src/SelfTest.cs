@@ -18,8 +18,10 @@ namespace TelmeVo
                 LauncherConfig config = LauncherConfig.Load();
                 StringBuilder report = new StringBuilder();
                 report.AppendLine("[1/5] Config: " + config.GameUrl);
-                // A failed ping is logged as FAILED but does not stop the run.
-                report.AppendLine("[2/5] Web endpoint: " + (AuthClient.Ping(config.GameUrl) ? "OK" : "FAILED"));
+                // A failed ping, or one that throws, is logged as FAILED but does not stop the run.
+                bool pinged = false;
+                try { pinged = AuthClient.Ping(config.GameUrl); } catch { }
+                report.AppendLine("[2/5] Web endpoint: " + (pinged ? "OK" : "FAILED"));
 
                 long length = FlashRuntime.EmbeddedLength();
                 // Anything under 1,000,000 bytes counts as missing. The length is reused below to

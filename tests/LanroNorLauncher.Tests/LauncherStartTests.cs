@@ -32,7 +32,7 @@ namespace TelmeVo.Tests
         }
 
         [Fact]
-        public void UnreachableServerTurnsTheStatusRed()
+        public void UnreachableServerTurnsTheStatusRedAndLoginSaysSo()
         {
             LauncherConfig config = new LauncherConfig { GameUrl = "http://127.0.0.1:9/choi-game/play.aspx" };
             using (LauncherForm form = Harness.ShowLauncher(config))
@@ -40,6 +40,12 @@ namespace TelmeVo.Tests
                 Label status = Harness.Get<Label>(form, "_status");
                 Assert.True(Harness.Until(() => status.Text == "●  KHÔNG KẾT NỐI ĐƯỢC MÁY CHỦ"), status.Text);
                 Assert.Equal(Theme.OfflineRed, Harness.Get<Label>(form, "_titleStatus").ForeColor);
+
+                Label message = Harness.Get<Label>(form, "_messageText");
+                Harness.Get<ComboBox>(form, "_username").Text = "carol";
+                Harness.Get<TextBox>(form, "_password").Text = "pw12345";
+                Harness.Get<ModernButton>(form, "_loginButton").PerformClick();
+                Assert.True(Harness.Until(() => message.Text == "Không kết nối được máy chủ. Hãy kiểm tra IIS và các server service."), message.Text);
             }
         }
 

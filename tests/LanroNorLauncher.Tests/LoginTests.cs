@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -37,6 +38,28 @@ namespace TelmeVo.Tests
                 Assert.True(Harness.Until(() => message.Text == "Sai mật khẩu."), message.Text);
                 Assert.Empty(Harness.Get<List<GameSession>>(form, "_sessions"));
             }
+        }
+
+        [Fact]
+        public void ForgettingASavedAccountSelectsTheNextOne()
+        {
+            string kept = Harness.NewAccount(), forgotten = Harness.NewAccount();
+            AccountVault.Save(kept, "kept12");
+            AccountVault.Save(forgotten, "gone12");
+            using (LauncherForm form = Harness.ShowLauncher())
+            {
+                ComboBox username = Harness.Get<ComboBox>(form, "_username");
+                Assert.Equal(forgotten, username.Text);
+                LinkLabel link = Harness.Find<LinkLabel>(form, l => l.Text == "Xóa tài khoản này");
+                using (Harness.AnswerMessageBox(DialogResult.Yes))
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                Assert.DoesNotContain(AccountVault.Load(), a => a.Username == forgotten);
+                Assert.DoesNotContain(username.Items.Cast<SavedAccount>(), a => a.Username == forgotten);
+                Assert.Equal(kept, (username.SelectedItem as SavedAccount).Username);
+                Assert.Equal("kept12", Harness.Get<TextBox>(form, "_password").Text);
+            }
+            AccountVault.Remove(kept);
         }
 
         [Fact]

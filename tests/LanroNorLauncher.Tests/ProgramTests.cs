@@ -19,6 +19,25 @@ namespace TelmeVo.Tests
         }
 
         [Fact]
+        public void SelfTestGoesOnWhenTheServerIsUnreachable()
+        {
+            string ini = Path.Combine(Harness.BinDir, "launcher.ini");
+            string saved = File.ReadAllText(ini);
+            try
+            {
+                File.WriteAllText(ini, "GameUrl=http://127.0.0.1:9/choi-game/play.aspx\n");
+                Assert.Equal(0, Harness.RunLauncher("--self-test"));
+                string log = File.ReadAllText(Path.Combine(Harness.BinDir, "self-test.log"));
+                Assert.Contains("[2/5] Web endpoint: FAILED", log);
+                Assert.Contains("[5/5] Update endpoint: OFFLINE/NONE", log);
+            }
+            finally
+            {
+                File.WriteAllText(ini, saved);
+            }
+        }
+
+        [Fact]
         public void PreviewDrawsTheWindowIntoAPng()
         {
             string path = Path.Combine(Harness.Home, "shot.png");
