@@ -42,9 +42,7 @@ namespace TelmeVo.Tests
                 Assert.Equal(Theme.OfflineRed, Harness.Get<Label>(form, "_titleStatus").ForeColor);
 
                 Label message = Harness.Get<Label>(form, "_messageText");
-                Harness.Get<ComboBox>(form, "_username").Text = "carol";
-                Harness.Get<TextBox>(form, "_password").Text = "pw12345";
-                Harness.Get<ModernButton>(form, "_loginButton").PerformClick();
+                LoginTests.Login(form, "carol", "pw12345", false);
                 Assert.True(Harness.Until(() => message.Text == "Không kết nối được máy chủ. Hãy kiểm tra IIS và các server service."), message.Text);
             }
         }

@@ -8,7 +8,7 @@ namespace TelmeVo.Tests
 {
     public class LoginTests
     {
-        private static void Login(LauncherForm form, string username, string password, bool remember)
+        internal static void Login(LauncherForm form, string username, string password, bool remember)
         {
             Harness.Get<ComboBox>(form, "_username").Text = username;
             Harness.Get<TextBox>(form, "_password").Text = password;
