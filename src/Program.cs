@@ -393,16 +393,25 @@ namespace TelmeVo
                         if (onProgress != null)
                             onProgress(e.ProgressPercentage);
                     };
-                    ManualResetEvent done = new ManualResetEvent(false);
-                    Exception downloadEx = null;
-                    wc.DownloadFileCompleted += delegate(object sender, AsyncCompletedEventArgs e)
+                    using (ManualResetEvent done = new ManualResetEvent(false))
                     {
-                        downloadEx = e.Error;
-                        done.Set();
-                    };
-                    wc.DownloadFileAsync(new Uri(info.DownloadUrl), updatePath);
-                    done.WaitOne(60000);
-                    if (downloadEx != null) throw downloadEx;
+                        Exception downloadEx = null;
+                        wc.DownloadFileCompleted += delegate(object sender, AsyncCompletedEventArgs e)
+                        {
+                            downloadEx = e.Error;
+                            done.Set();
+                        };
+                        wc.DownloadFileAsync(new Uri(info.DownloadUrl), updatePath);
+                        // A download still running after a minute is cancelled and waited for, so
+                        // that its partial file is closed before the catch below deletes it.
+                        if (!done.WaitOne(60000))
+                        {
+                            wc.CancelAsync();
+                            done.WaitOne();
+                            throw new TimeoutException();
+                        }
+                        if (downloadEx != null) throw downloadEx;
+                    }
                 }
 
                 FileInfo fi = new FileInfo(updatePath);
@@ -422,7 +431,9 @@ namespace TelmeVo
                 bat.AppendLine("del \"" + updatePath + "\" > nul");
                 bat.AppendLine("start \"\" \"" + currentPath + "\"");
                 bat.AppendLine("del \"%~f0\" > nul");
-                File.WriteAllText(batPath, bat.ToString(), Encoding.Default);
+                // Without a byte order mark, which would spoil "@echo off": after chcp 65001 cmd
+                // reads the lines that follow as UTF-8.
+                File.WriteAllText(batPath, bat.ToString(), new UTF8Encoding(false));
 
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = batPath;
@@ -496,8 +507,11 @@ namespace TelmeVo
                 {
                     string line = row.Trim();
                     if (line.Length == 0) continue;
-                    byte[] encrypted = Convert.FromBase64String(line);
-                    byte[] plain = ProtectedData.Unprotect(encrypted, Entropy, DataProtectionScope.CurrentUser);
+                    // A row that can't be decoded or decrypted is skipped, so the rows after it,
+                    // which the next Write keeps, are still read.
+                    byte[] plain;
+                    try { plain = ProtectedData.Unprotect(Convert.FromBase64String(line), Entropy, DataProtectionScope.CurrentUser); }
+                    catch { continue; }
                     string text = Encoding.UTF8.GetString(plain);
                     int split = text.IndexOf('\n');
                     if (split <= 0) continue;

@@ -74,7 +74,10 @@ namespace TelmeVo.Tests
                     sessions = Harness.Get<List<GameSession>>(form, "_sessions");
                     ModernListBox list = Harness.Get<ModernListBox>(form, "_sessionList");
                     Login(form, name, "secret1", true);
+                    // Enter while that login still runs, with its button disabled, starts no second one.
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { new KeyEventArgs(Keys.Return) });
                     Assert.True(Harness.Until(() => list.Items.Count == 1), Harness.Get<Label>(form, "_messageText").Text);
+                    Assert.False(Harness.Until(() => sessions.Count > 1, 1500));
                     Assert.StartsWith("●  " + name + "   (", list.Items[0].ToString());
                     Assert.Equal("1 phiên online", Harness.Get<Label>(form, "_sessionSummary").Text);
                     Assert.Equal("+  MỞ THÊM TÀI KHOẢN", Harness.Get<ModernButton>(form, "_loginButton").Text);

@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -50,6 +53,32 @@ namespace TelmeVo.Tests
                 Assert.Equal(hasUpdate, info.HasUpdate);
                 Assert.Equal(download != null && download.StartsWith("/") ? "http://127.0.0.1:" + (Harness.Port + 1) + download : download, info.DownloadUrl);
                 Assert.Equal("Cập nhật mới", info.Message);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateDownloadStalledForAMinuteIsNotApplied()
+        {
+            string bat = Path.Combine(Path.GetTempPath(), "lanronor_updater_" + Process.GetCurrentProcess().Id + ".bat");
+            File.Delete(bat);
+            using (ManualResetEvent release = new ManualResetEvent(false))
+            using (HttpListener listener = new HttpListener())
+            {
+                string prefix = "http://127.0.0.1:" + (Harness.Port + 2) + "/launcher/";
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    // Over 100,000 of the announced bytes arrive, then the connection stalls.
+                    HttpListenerContext context = listener.GetContext();
+                    context.Response.ContentLength64 = 300000;
+                    context.Response.OutputStream.Write(new byte[150000], 0, 150000);
+                    context.Response.OutputStream.Flush();
+                    release.WaitOne();
+                });
+                Assert.False(UpdateManager.DownloadAndApplyUpdate(new UpdateInfo { DownloadUrl = prefix + "LanroNorLauncher.exe" }, null));
+                Assert.False(File.Exists(bat));
+                release.Set();
             }
         }
     }
